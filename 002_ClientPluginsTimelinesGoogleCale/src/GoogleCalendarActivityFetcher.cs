@@ -1,0 +1,56 @@
+using System.Collections.Generic;
+using System.Linq;
+using Oblatix.ManicTime.Client.Plugins;
+using Oblatix.ManicTime.Common;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Plugins.Timelines;
+using Oblatix.ManicTime.Plugins;
+using Oblatix.ManicTime.Plugins.Activities;
+using Oblatix.ManicTime.Plugins.Groups;
+using Oblatix.ManicTime.Shared.DayStartShift;
+
+namespace ClientPlugins.Timelines.GoogleCalendar
+{
+  public class GoogleCalendarActivityFetcher : IActivityFetcher
+  {
+    private readonly ITimelineEntityFactory _timelineEntityFactory;
+    private readonly GoogleCalendarImporter _googleCalendarImporter;
+    private readonly GlobalAppSettings _globalAppSettings;
+
+    public GoogleCalendarActivityFetcher(
+      ITimelineEntityFactory timelineEntityFactory, 
+      GoogleCalendarImporter googleCalendarImporter, 
+      GlobalAppSettings globalAppSettings)
+    {
+      _timelineEntityFactory = timelineEntityFactory;
+      _googleCalendarImporter = googleCalendarImporter;
+      _globalAppSettings = globalAppSettings;
+    }
+
+    public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, bool matchAdditionalData)
+    {
+      // Days run from endDate down to startDate inclusive, so the newest day is yielded first; if
+      // startDate is greater than endDate nothing is returned.
+      for (var date = endDate; date >= startDate; date--)
+      {
+        // The shift is re-read for each day, so a settings change takes effect partway through a
+        // lazy enumeration.
+        var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShiftAsTimeSpan();
+        
+        // The window spans this day's shifted start to the next day's shifted start. Events are
+        // sorted only within one day, latest end first.
+        foreach (var @event in _googleCalendarImporter.GetEvents(
+                   ((GoogleCalendarTimeline) timeline).TimelineKey, 
+                   () => _timelineEntityFactory.Create<Group>(timeline), 
+                   () => _timelineEntityFactory.Create<Activity>(timeline),
+                   ((GoogleCalendarTimeline) timeline).CalendarsToShow,
+                   date.AsStartDateTime(dayStartShift),
+                   (date + 1).AsStartDateTime(dayStartShift))
+                 .OrderByDescending(x => x.EndTime))
+        {
+          yield return @event;
+        }
+      }
+    }
+  }
+}

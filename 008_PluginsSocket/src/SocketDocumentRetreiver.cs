@@ -1,0 +1,19 @@
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+
+namespace Plugins.Socket;
+
+public class SocketDocumentRetreiver : IDocumentRetreiver
+{
+	private DocumentSocketServer _documentSocketServer;
+
+	public SocketDocumentRetreiver()
+	{
+		_documentSocketServer = new DocumentSocketServer();
+	}
+
+	public DocumentInfo? GetDocument(ApplicationInfo application)
+	{
+		var documentMetadata = DocumentSocketServer.GetDocument(application.ProcessName, application.ProcessId);
+		return documentMetadata;
+	}
+}
