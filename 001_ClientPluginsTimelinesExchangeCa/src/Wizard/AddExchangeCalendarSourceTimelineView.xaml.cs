@@ -4,7 +4,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
     using System.Windows.Controls;
     using System.Windows.Media.Animation;
 
-    using Oblatix.ManicTime.Client.Main.Views;
+    using Finkit.ManicTime.Client.Main.Views;
 
     /// <summary>
     /// Interaction logic for AddExchangeCalendarSourceTimelineView.xaml

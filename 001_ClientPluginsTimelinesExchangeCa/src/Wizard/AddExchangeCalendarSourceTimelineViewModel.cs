@@ -1,25 +1,25 @@
 namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 {
-    using Oblatix.ManicTime.Client.Main.Views;
-    using Oblatix.ManicTime.Client.Views;
-    using Oblatix.ManicTime.Common;
-    using Oblatix.ManicTime.Common.Localization;
-    using Oblatix.ManicTime.Common.Servers.Repositories;
-    using Oblatix.ManicTime.Plugins;
-    using Oblatix.ManicTime.Plugins.Activities;
-    using Oblatix.ManicTime.Plugins.Groups;
-    using Oblatix.ManicTime.Plugins.Timelines;
-    using Oblatix.ManicTime.Shared;
-    using Oblatix.ManicTime.Shared.AppSettings;
-    using Oblatix.ManicTime.Shared.Helpers;
-    using Oblatix.ManicTime.Shared.Logging;
+    using Finkit.ManicTime.Client.Main.Views;
+    using Finkit.ManicTime.Client.Views;
+    using Finkit.ManicTime.Common;
+    using Finkit.ManicTime.Common.Localization;
+    using Finkit.ManicTime.Common.Servers.Repositories;
+    using Finkit.ManicTime.Plugins;
+    using Finkit.ManicTime.Plugins.Activities;
+    using Finkit.ManicTime.Plugins.Groups;
+    using Finkit.ManicTime.Plugins.Timelines;
+    using Finkit.ManicTime.Shared;
+    using Finkit.ManicTime.Shared.AppSettings;
+    using Finkit.ManicTime.Shared.Helpers;
+    using Finkit.ManicTime.Shared.Logging;
 
     using System;
     using System.Linq;
     using System.Threading.Tasks;
     using System.Windows;
     using System.Windows.Media;
-    using Oblatix.ManicTime.Common.Core;
+    using Finkit.ManicTime.Common.Core;
 
     public partial class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEditorWizardState>
     {

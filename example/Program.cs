@@ -1,0 +1,85 @@
+// Does the host's part and no more: builds every [Plugin] class of the plug-in assemblies through
+// the host stand-in, prints what each one registered, then answers commands from standard input.
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Finkit.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Shared.Plugins;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using Newtonsoft.Json.Linq;
+
+var dataDir = Path.GetFullPath(Environment.GetEnvironmentVariable("PLUGINS_DATA_DIR") ?? "example-data");
+var host = new PluginHost(dataDir);
+var settingsFile = Path.Combine(dataDir, "settings.json");
+if (File.Exists(settingsFile))
+{
+	foreach (var setting in JObject.Parse(File.ReadAllText(settingsFile)).Properties())
+	{
+		host.Settings.Set(setting.Name, setting.Value);
+	}
+}
+
+foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "*Plugins.*.dll").OrderBy(f => f))
+{
+	foreach (var pluginType in PluginHost.FindPlugins(Assembly.LoadFrom(file)))
+	{
+		host.Load(pluginType);
+		Console.WriteLine(pluginType.FullName);
+		foreach (var registration in host.Registrations)
+		{
+			Console.WriteLine("  " + registration);
+		}
+		host.Registrations.Clear();
+	}
+}
+Console.WriteLine("data folder: " + dataDir);
+
+string line;
+while ((line = Console.ReadLine()) != null)
+{
+	var words = line.Split(' ', 4, StringSplitOptions.RemoveEmptyEntries);
+	if (words.Length == 0)
+	{
+		continue;
+	}
+	if (words[0] == "quit")
+	{
+		break;
+	}
+	if (words[0] == "document" && words.Length >= 3 && int.TryParse(words[2], out var processId))
+	{
+		Document(new ApplicationInfo { ProcessName = words[1], ProcessId = processId, WindowTitle = words.Length > 3 ? words[3] : "" });
+		continue;
+	}
+	Console.WriteLine("commands: document <process name> <process id> <window title...> | quit");
+}
+
+void Document(ApplicationInfo application)
+{
+	var found = false;
+	var retrievers = host.Services.GetAllInstances<IDocumentRetreiver>()
+		.OrderBy(r => r.GetType().GetCustomAttribute<DocumentRetreiverAttribute>()?.CallOrder ?? 0);
+	foreach (var retriever in retrievers)
+	{
+		try
+		{
+			var document = retriever.GetDocument(application);
+			if (document == null)
+			{
+				continue;
+			}
+			found = true;
+			Console.WriteLine($"{retriever.GetType().Name}: group {document.DocumentGroupName}, name {document.DocumentName}, type {document.DocumentType}, title {document.Title}");
+		}
+		catch (Exception e)
+		{
+			// The host keeps asking the other retrievers when one fails.
+			ApplicationLog.WriteError(e);
+		}
+	}
+	if (!found)
+	{
+		Console.WriteLine("no document");
+	}
+}

@@ -1,0 +1,27 @@
+// Stand-in for the host's helper classes that the plug-ins call.
+using System;
+using System.IO;
+using System.Threading;
+
+namespace Finkit.ManicTime.Shared.Helpers
+{
+	public static class IOHelper
+	{
+		/// <summary>Runs action, trying again a few times while the file is in use.</summary>
+		public static void PerformIOActionWithRetry(Action action)
+		{
+			for (var attempt = 1; ; attempt++)
+			{
+				try
+				{
+					action();
+					return;
+				}
+				catch (IOException) when (attempt < 3)
+				{
+					Thread.Sleep(100);
+				}
+			}
+		}
+	}
+}

@@ -1,0 +1,7 @@
+// Namespaces of the host that plug-in files import although they call none of its types here.
+namespace ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking
+{
+	public static class ApplicationTrackingNamespace
+	{
+	}
+}
