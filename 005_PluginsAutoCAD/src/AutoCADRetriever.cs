@@ -19,6 +19,22 @@ namespace Plugins.AutoCAD
             // Process names are compared ignoring case.
             return String.Equals(application.ProcessName, Resources.ACADProcessName, StringComparison.OrdinalIgnoreCase);
         }
+
+        protected override DocumentInfo GetDocumentInfo(ApplicationInfo application)
+        {
+            try
+            {
+                var documentInfo = GetDocumentInfo();
+                cache[application.WindowTitle] = documentInfo;
+                return documentInfo;
+            }
+            catch (COMException ex) when ((uint)ex.ErrorCode == ServerCallRetryLaterErrorCode)
+            {
+                // AutoCAD is busy, so the answer kept for this window title is given instead.
+                cache.TryGetValue(application.WindowTitle, out var documentInfo);
+                return documentInfo;
+            }
+        }
         
         DocumentInfo GetDocumentInfo()
         {

@@ -29,6 +29,23 @@ public class VisioRetriever : DocumentRetreiverBase
 		return isCorrectProcess;
 	}
 
+	/// <inheritdoc />
+	protected override DocumentInfo GetDocumentInfo( ApplicationInfo application )
+	{
+		try
+		{
+			var di = GetActiveVisoDoc();
+			fileDocumrnts[application.WindowTitle] = di;
+			return di;
+		}
+		catch ( COMException ex ) when ( (uint) ex.ErrorCode == RpcServerCallRetryLater )
+		{
+			// Visio is busy: the document kept for this window title is given instead.
+			fileDocumrnts.TryGetValue( application.WindowTitle, out var di );
+			return di;
+		}
+	}
+
 	private DocumentInfo GetActiveVisoDoc()
 	{
 		dynamic activeComObject = null;

@@ -1,4 +1,4 @@
-// Stand-in for the host's application log: writes each entry as a line to Writer.
+// Stand-in for the host's application log: writes each entry as one line to Writer.
 using System;
 using System.IO;
 
@@ -12,7 +12,7 @@ namespace Finkit.ManicTime.Shared.Logging
 
 		public static void WriteError(Exception exception)
 		{
-			Write("ERROR " + exception);
+			Write($"ERROR {exception.GetType().Name}: {exception.Message}");
 		}
 
 		public static void WriteInfo(string format, params object[] args)
