@@ -82,4 +82,9 @@ void Document(ApplicationInfo application)
 	{
 		Console.WriteLine("no document");
 	}
+	var process = new ActiveProcess { ProcessName = application.ProcessName, ProcessId = application.ProcessId };
+	foreach (var provider in host.Services.GetAllInstances<IApplicationStatusProvider>())
+	{
+		Console.WriteLine($"{provider.GetType().Name}: status {provider.GetApplicationStatus(process, IntPtr.Zero)}");
+	}
 }

@@ -1,6 +1,7 @@
 // Stand-in for the host's helper classes that the plug-ins call.
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace Finkit.ManicTime.Shared.Helpers
@@ -22,6 +23,18 @@ namespace Finkit.ManicTime.Shared.Helpers
 					Thread.Sleep(100);
 				}
 			}
+		}
+	}
+
+	public static class UrlHelper
+	{
+		private static readonly Regex Url = new Regex(@"\b(?:https?|ftp)://\S+", RegexOptions.IgnoreCase);
+
+		/// <summary>The first absolute URL in text, or null.</summary>
+		public static Uri ExtractUrl(string text)
+		{
+			var match = text == null ? Match.Empty : Url.Match(text);
+			return match.Success && Uri.TryCreate(match.Value, UriKind.Absolute, out var url) ? url : null;
 		}
 	}
 }

@@ -60,3 +60,24 @@ namespace ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTrack
 		protected abstract DocumentInfo GetDocumentInfo(ApplicationInfo application);
 	}
 }
+
+namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking
+{
+	public enum ApplicationStatus
+	{
+		Private,
+		NeedsClassification
+	}
+
+	public class ActiveProcess
+	{
+		public string ProcessName { get; set; }
+		public int ProcessId { get; set; }
+	}
+
+	/// <summary>Tells the host how the foreground application's activity is to be treated.</summary>
+	public interface IApplicationStatusProvider
+	{
+		ApplicationStatus? GetApplicationStatus(ActiveProcess process, IntPtr windowHandle);
+	}
+}
