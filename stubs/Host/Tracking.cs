@@ -81,3 +81,35 @@ namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking
 		ApplicationStatus? GetApplicationStatus(ActiveProcess process, IntPtr windowHandle);
 	}
 }
+
+namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking
+{
+	/// <summary>A document kept for the window it was found for.</summary>
+	public class DocumentCache
+	{
+		private readonly ApplicationInfo _application;
+		private readonly DocumentCacheOption _option;
+
+		public DocumentCache(ApplicationInfo applicationInfo, DocumentInfo documentInfo, DocumentCacheOption option)
+		{
+			_application = applicationInfo;
+			_option = option;
+			Document = documentInfo;
+		}
+
+		public DocumentInfo Document { get; }
+
+		public bool IsUpToDate()
+		{
+			return _option != DocumentCacheOption.NoCache;
+		}
+
+		/// <summary>The same process and window title.</summary>
+		public bool IsMatch(ApplicationInfo applicationInfo)
+		{
+			return applicationInfo.ProcessId == _application.ProcessId
+				&& string.Equals(applicationInfo.ProcessName, _application.ProcessName, StringComparison.OrdinalIgnoreCase)
+				&& applicationInfo.WindowTitle == _application.WindowTitle;
+		}
+	}
+}
