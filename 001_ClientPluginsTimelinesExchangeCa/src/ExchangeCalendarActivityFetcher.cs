@@ -1,9 +1,12 @@
 using System.Collections.Generic;
+using System.Linq;
 using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShift;
 using Finkit.ManicTime.Common.Servers.Repositories;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
@@ -35,12 +38,35 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         }
 
         /// <summary>
-        /// Iterator method: nothing runs until the caller enumerates, and enumeration always ends
-        /// with an empty sequence whatever the range, query or matchAdditionalData flag.
+        /// Iterator method: nothing runs until the caller enumerates. Days run from endDate down to
+        /// startDate, so the newest day comes first; query and matchAdditionalData are not read.
         /// </summary>
         public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, bool matchAdditionalData)
         {
-            yield break;
+            var exchangeCalendarTimeline = (ExchangeCalendarTimeline)timeline;
+            // The timeline's stored token becomes the shared credentials that the calendar service
+            // sends.
+            if (exchangeCalendarTimeline.AccessToken != null)
+            {
+                _credentials.SetGlobalCredentialsFromTimelineOptions(exchangeCalendarTimeline);
+            }
+
+            for (var date = endDate; date >= startDate; date--)
+            {
+                var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShiftAsTimeSpan();
+
+                // Each day spans its shifted start to the next day's shifted start; events are
+                // sorted within the day, latest end first.
+                foreach (var activity in ExchangeCalendarImporter.GetEvents(exchangeCalendarTimeline,
+                             () => _timelineEntityFactory.Create<Group>(timeline),
+                             () => _timelineEntityFactory.Create<Activity>(timeline),
+                             date.AsStartDateTime(dayStartShift), (date + 1).AsStartDateTime(dayStartShift),
+                             _office365CalenderService, _PE.Decrypt, dayStartShift)
+                         .OrderByDescending(x => x.EndTime))
+                {
+                    yield return activity;
+                }
+            }
         }
     }
 }

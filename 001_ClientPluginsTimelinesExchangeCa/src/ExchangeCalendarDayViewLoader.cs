@@ -5,6 +5,8 @@ using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Plugins.Folders;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Shared.DayStartShift;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Shared.AppSettings;
@@ -51,19 +53,32 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 {
                     var toReturn = new Dictionary<Timeline, DayViewLoadResult>();
 
-                    // Every requested timeline gets an entry with a null result, so the result
-                    // always has the same keys as the input; the timestamps are not read.
+                    // Every requested timeline gets an entry with its events, so the result always
+                    // has the same keys as the input; the timestamps are not read.
                     foreach (var timeline in timelinesWithTimestamps.Keys)
                     {
-                        toReturn.Add(timeline, null);
+                        var exchangeCalendarTimeline = (ExchangeCalendarTimeline)timeline;
+                        // The timeline's stored token becomes the shared credentials that the
+                        // calendar service sends.
+                        if (exchangeCalendarTimeline.AccessToken != null)
+                        {
+                            _credentials.SetGlobalCredentialsFromTimelineOptions(exchangeCalendarTimeline);
+                        }
+
+                        toReturn.Add(timeline, new DayViewLoadResult(ExchangeCalendarImporter.GetEvents(exchangeCalendarTimeline,
+                            () => _timelineEntityFactory.Create<Group>(timeline),
+                            () => _timelineEntityFactory.Create<Activity>(timeline),
+                            fromLocalTime, toLocalTime, _office365CalenderService, _PE.Decrypt,
+                            _globalAppSettings.GetSnapshot().GetDayStartShiftAsTimeSpan()), new Folder[0], null));
                     }
 
                     onLoadComplete(toReturn, null);
                 }
                 catch (Exception ex)
                 {
-                    // Any exception inside the try ends up here. If onLoadComplete itself throws,
-                    // it is called a second time with that exception.
+                    // Any exception inside the try ends up here, so one failing timeline fails the
+                    // whole load. If onLoadComplete itself throws, it is called a second time with
+                    // that exception.
                     onLoadComplete(null, ex);
                 }
             });

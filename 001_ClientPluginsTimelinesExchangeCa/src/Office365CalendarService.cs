@@ -28,6 +28,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             _timelinesMessageClient = timelinesMessageClient;
         }
 
+        // Microsoft Graph's address; a run may point it at another server through the environment.
+        private static string GraphAddress => Environment.GetEnvironmentVariable("EXCHANGE_GRAPH_ADDRESS") ?? "https://graph.microsoft.com";
+
         public async Task<Office365CalendarItem[]> GetCalendarItems(DateTime from, DateTime to, ExchangeCalendarTimeline? timeline = null)
         {
             await EnsureAuthenticated(timeline).ConfigureAwait(false);
@@ -41,7 +44,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // The offset is part of the format, e.g. 09:30 local at UTC+2 becomes
             // "09:30:00.000+02:00", so the server gets an unambiguous instant.
             var response = await httpClient.GetAsync(
-                $"https://graph.microsoft.com/v1.0/me/calendarview?startDateTime={from:yyyy-MM-ddTHH:mm:ss.fffzzz}&endDateTime={to:yyyy-MM-ddTHH:mm:ss.fffzzz}").ConfigureAwait(false);
+                $"{GraphAddress}/v1.0/me/calendarview?startDateTime={from:yyyy-MM-ddTHH:mm:ss.fffzzz}&endDateTime={to:yyyy-MM-ddTHH:mm:ss.fffzzz}").ConfigureAwait(false);
             // The body is read before the status check so the exception can include the server's
             // error content.
             var resultString = await response.Content.ReadAsStringAsync().ConfigureAwait(false);

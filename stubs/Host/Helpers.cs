@@ -37,4 +37,37 @@ namespace Finkit.ManicTime.Shared.Helpers
 			return match.Success && Uri.TryCreate(match.Value, UriKind.Absolute, out var url) ? url : null;
 		}
 	}
+
+	public static class ThreadHelper
+	{
+		public static void QueueUserWorkItem(Action action)
+		{
+			ThreadPool.QueueUserWorkItem(_ => action());
+		}
+	}
+
+	public static class ColorHelper
+	{
+		/// <summary>The host's colour: 0xRRGGBB.</summary>
+		public static int RgbValuesToColor(int red, int green, int blue)
+		{
+			return (red << 16) | (green << 8) | blue;
+		}
+	}
+
+	public static class DateTimeExtensions
+	{
+		public static string FormatIso8601(this DateTime time)
+		{
+			return time.ToString("o", System.Globalization.CultureInfo.InvariantCulture);
+		}
+	}
+}
+
+namespace Finkit.ManicTime.Shared.Json
+{
+	public static class JsonSettings
+	{
+		public static Newtonsoft.Json.JsonSerializerSettings Default { get; } = new Newtonsoft.Json.JsonSerializerSettings();
+	}
 }

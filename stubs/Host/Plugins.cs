@@ -5,6 +5,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using Finkit.ManicTime.Client;
+using Finkit.ManicTime.Client.ActivityTimelines;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Ioc;
 using Finkit.ManicTime.Shared.ObjectBuilding;
@@ -113,6 +119,7 @@ namespace Finkit.ManicTime.Shared.Plugins
 	{
 		public List<string> Registrations { get; } = new List<string>();
 		public ServiceRegistry Services { get; }
+		public TimelineRegistry Timelines { get; }
 		public GlobalAppSettings Settings { get; }
 		public string DataDir { get; }
 
@@ -125,6 +132,12 @@ namespace Finkit.ManicTime.Shared.Plugins
 			Services.RegisterInstance<IServiceRegistry>(Services);
 			Services.RegisterInstance<IServiceLocator>(Services);
 			Services.RegisterInstance<IObjectBuilder>(Services);
+			Timelines = new TimelineRegistry(Registrations);
+			Services.RegisterInstance<ITimelineTypeRegistry>(Timelines);
+			Services.RegisterInstance<ISourceTypeRegistry>(Timelines);
+			Services.RegisterInstance<ITimelineEntityFactory>(Timelines);
+			Services.RegisterInstance<ITranslator>(new Translator());
+			Services.RegisterInstance<IPE>(new PlainPE());
 			Registrations.Clear();
 		}
 

@@ -1,0 +1,30 @@
+// Stand-in for the host's day start shift: a day may start later than midnight. Days are day
+// numbers (DateOnly.DayNumber); a day's shifted start is its midnight plus the shift.
+using System;
+using Finkit.ManicTime.Shared.AppSettings;
+
+namespace Finkit.ManicTime.Shared.DayStartShift
+{
+	public static class DayStartShiftExtensions
+	{
+		/// <summary>The settings key of the shift, a time span such as "02:00:00".</summary>
+		public const string DayStartShiftKey = "DayStartShift";
+
+		public static TimeSpan GetDayStartShiftAsTimeSpan(this IGlobalAppSettingsSnapshot snapshot)
+		{
+			return snapshot.Get<TimeSpan?>(DayStartShiftKey) ?? TimeSpan.Zero;
+		}
+
+		/// <summary>The shifted start of the day numbered day, in local time.</summary>
+		public static DateTime AsStartDateTime(this int day, TimeSpan dayStartShift)
+		{
+			return DateOnly.FromDayNumber(day).ToDateTime(TimeOnly.MinValue, DateTimeKind.Local) + dayStartShift;
+		}
+
+		/// <summary>The time on the shifted clock, whose days start at midnight.</summary>
+		public static DateTime GetShiftedTime(this DateTime time, TimeSpan dayStartShift)
+		{
+			return time - dayStartShift;
+		}
+	}
+}
