@@ -23,6 +23,7 @@ namespace Finkit.ManicTime.Shared.AppSettings
 		public GlobalAppSettings(string dataDir)
 		{
 			_dataDir = dataDir;
+			DayStartShift.DateTimeHelper.Settings = this;
 		}
 
 		public IGlobalAppSettingsSnapshot GetSnapshot()

@@ -21,10 +21,28 @@ namespace Finkit.ManicTime.Shared.DayStartShift
 			return DateOnly.FromDayNumber(day).ToDateTime(TimeOnly.MinValue, DateTimeKind.Local) + dayStartShift;
 		}
 
+		/// <summary>The shifted start of the day that time falls in.</summary>
+		public static DateTime AsStartDate(this DateTime time, TimeSpan dayStartShift)
+		{
+			return (time - dayStartShift).Date + dayStartShift;
+		}
+
 		/// <summary>The time on the shifted clock, whose days start at midnight.</summary>
 		public static DateTime GetShiftedTime(this DateTime time, TimeSpan dayStartShift)
 		{
 			return time - dayStartShift;
+		}
+	}
+
+	public static class DateTimeHelper
+	{
+		/// <summary>The host's settings, whose day start shift is the current one.</summary>
+		internal static GlobalAppSettings Settings { get; set; }
+
+		/// <summary>The real time of a time on the shifted clock, with the current day start shift.</summary>
+		public static DateTime FromUnshiftedDateTime(DateTime time)
+		{
+			return time + (Settings?.GetSnapshot().GetDayStartShiftAsTimeSpan() ?? TimeSpan.Zero);
 		}
 	}
 }

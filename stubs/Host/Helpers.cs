@@ -1,5 +1,6 @@
 // Stand-in for the host's helper classes that the plug-ins call.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -35,6 +36,17 @@ namespace Finkit.ManicTime.Shared.Helpers
 		{
 			var match = text == null ? Match.Empty : Url.Match(text);
 			return match.Success && Uri.TryCreate(match.Value, UriKind.Absolute, out var url) ? url : null;
+		}
+	}
+
+	public static class EnumerableExtensions
+	{
+		public static void Each<T>(this IEnumerable<T> items, Action<T> action)
+		{
+			foreach (var item in items)
+			{
+				action(item);
+			}
 		}
 	}
 

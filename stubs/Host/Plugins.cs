@@ -169,6 +169,16 @@ namespace Finkit.ManicTime.Shared.Plugins
 				ContentDir = Path.Combine(DataDir, name)
 			};
 			Directory.CreateDirectory(context.ContentDir);
+			// The plug-in's shipped content goes into its content folder, where none is there yet.
+			var shipped = Path.Combine(context.AssemblyDir, "Content", name);
+			foreach (var file in Directory.Exists(shipped) ? Directory.GetFiles(shipped) : new string[0])
+			{
+				var target = Path.Combine(context.ContentDir, Path.GetFileName(file));
+				if (!File.Exists(target))
+				{
+					File.Copy(file, target);
+				}
+			}
 			return Services.Build(pluginType, context);
 		}
 	}

@@ -13,9 +13,14 @@ namespace Finkit.ManicTime.Client.Views
 	{
 		public event PropertyChangedEventHandler PropertyChanged;
 
+		public event Action<MessageButtons> CloseRequested;
+
 		public string Name { get; set; }
 		public string HelpTopic { get; set; }
 		public TState State { get; set; }
+		public object WindowHost { get; set; }
+		public bool IsRefreshing { get; set; }
+		public bool ShowCancelButton { get; set; }
 
 		public virtual bool IsLastPage => false;
 
@@ -30,6 +35,33 @@ namespace Finkit.ManicTime.Client.Views
 		protected void OnPropertyChanged(string propertyName)
 		{
 			PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+		}
+
+		protected virtual void OnCancel()
+		{
+		}
+
+		/// <summary>Asks the wizard window to close with the result given.</summary>
+		protected void OnCloseRequested(MessageButtons result)
+		{
+			CloseRequested?.Invoke(result);
+		}
+	}
+
+	public enum MessageButtons
+	{
+		Cancel
+	}
+
+	public static class ViewHelper
+	{
+		/// <summary>Shows the error to the user; the stand-in writes it to the log.</summary>
+		public static void ShowError(object windowHost, Exception error)
+		{
+			if (error != null)
+			{
+				Finkit.ManicTime.Shared.Logging.ApplicationLog.WriteError(error);
+			}
 		}
 	}
 
@@ -82,6 +114,15 @@ namespace Finkit.ManicTime.Common
 		public const string HelpAddExchangeTimeline = "help/add-exchange-timeline";
 		public const string HelpAddGoogleTimeline = "help/add-google-timeline";
 		public const string HelpAddOutlookTimeline = "help/add-outlook-timeline";
+	}
+}
+
+namespace Finkit.ManicTime.Common.TimelineProvider
+{
+	/// <summary>Marks a parameter that is never null.</summary>
+	[AttributeUsage(AttributeTargets.Parameter)]
+	public class NotNullAttribute : Attribute
+	{
 	}
 }
 

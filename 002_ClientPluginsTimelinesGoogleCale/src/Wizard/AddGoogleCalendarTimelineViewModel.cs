@@ -68,6 +68,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 // The dialog shows only when the exception instance changes; assigning the same
                 // one again shows nothing.
                 ViewHelper.ShowError(WindowHost, error);
+                OnPropertyChanged(nameof(Error));
                 OnPropertyChanged("ErrorVisible");
             }
         }
