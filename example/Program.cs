@@ -15,6 +15,9 @@ using Finkit.ManicTime.Shared.Plugins;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Newtonsoft.Json.Linq;
 
+// The stand-in Outlook is running once its assembly is loaded.
+Assembly.Load("OutlookStandIn");
+
 var dataDir = Path.GetFullPath(Environment.GetEnvironmentVariable("PLUGINS_DATA_DIR") ?? "example-data");
 var host = new PluginHost(dataDir);
 var settingsFile = Path.Combine(dataDir, "settings.json");

@@ -28,12 +28,19 @@ namespace Plugins.Tests
 			return JObject.FromObject(new { calendarId, id = subject, subject, location, categories, isAllDay, start, end });
 		}
 
-		/// <summary>Starts the stand-in calendar server on a free port; returns its address.</summary>
-		public static string StartServer(JObject[] calendars, params JObject[] events)
+		/// <summary>The events file of the stand-in calendar server and Outlook.</summary>
+		public static string EventsFile(JObject[] calendars, params JObject[] events)
 		{
 			var file = Path.Combine(Path.GetTempPath(), "plugins-tests", Guid.NewGuid().ToString("N") + ".json");
 			Directory.CreateDirectory(Path.GetDirectoryName(file));
 			File.WriteAllText(file, new JObject { ["calendars"] = new JArray(calendars), ["events"] = new JArray(events) }.ToString());
+			return file;
+		}
+
+		/// <summary>Starts the stand-in calendar server on a free port; returns its address.</summary>
+		public static string StartServer(JObject[] calendars, params JObject[] events)
+		{
+			var file = EventsFile(calendars, events);
 			var probe = new TcpListener(IPAddress.Loopback, 0);
 			probe.Start();
 			var port = ((IPEndPoint)probe.LocalEndpoint).Port;

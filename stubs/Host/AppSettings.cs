@@ -34,6 +34,15 @@ namespace Finkit.ManicTime.Shared.AppSettings
 			}
 		}
 
+		/// <summary>
+		/// The stand-in keeps one profile and no unsaved changes, so both arguments give the same
+		/// values as GetSnapshot().
+		/// </summary>
+		public IGlobalAppSettingsSnapshot GetSnapshot(string profile, bool includeUnsaved)
+		{
+			return GetSnapshot();
+		}
+
 		public void Set(string key, object value)
 		{
 			Action<IGlobalAppSettingsSnapshot>[] subscribers;

@@ -5,3 +5,10 @@ namespace ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTrack
 	{
 	}
 }
+
+namespace Finkit.ManicTime.Client.Plugins.MicrosoftOutlook
+{
+	public static class MicrosoftOutlookNamespace
+	{
+	}
+}

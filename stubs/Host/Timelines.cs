@@ -165,6 +165,11 @@ namespace Finkit.ManicTime.Client.Plugins
 			Name = name;
 		}
 
+		public SourceType(string name, Func<string> getDisplayName, bool canCreate)
+		{
+			Name = name;
+		}
+
 		public string Name { get; }
 
 		public SourceType WithIcon32Path(string path) => this;

@@ -5,7 +5,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
     public partial class AddOutlookCalendarSourceTimelineView : ViewControl
     {
         /// <summary>
-        /// Empty view; its content comes from the base view control.
+        /// The page's fields are in the markup, bound to the wizard page's view model.
         /// </summary>
         public AddOutlookCalendarSourceTimelineView()
         {

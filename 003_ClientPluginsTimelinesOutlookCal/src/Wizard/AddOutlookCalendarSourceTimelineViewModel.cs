@@ -37,7 +37,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
             {
                 if (updateInterval == value) return;
                 updateInterval = value;
-                OnPropertyChanged(nameof(updateInterval));
+                OnPropertyChanged(nameof(UpdateInterval));
             }
         }
 
@@ -48,7 +48,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
             {
                 if (title == value) return;
                 title = value;
-                OnPropertyChanged(nameof(title));
+                OnPropertyChanged(nameof(Title));
             }
         }
 
