@@ -19,7 +19,7 @@ namespace Finkit.ManicTime.Common.Win32.COM
 		{
 			var type = AppDomain.CurrentDomain.GetAssemblies()
 				.Where(a => !a.IsDynamic)
-				.SelectMany(TypesOf)
+				.SelectMany(PluginHost.FindTypes)
 				.FirstOrDefault(t => t.GetCustomAttribute<ProgIdAttribute>()?.Value == progId);
 			if (type == null)
 			{
@@ -33,18 +33,6 @@ namespace Finkit.ManicTime.Common.Win32.COM
 			{
 				ExceptionDispatchInfo.Capture(e.InnerException).Throw();
 				throw;
-			}
-		}
-
-		private static Type[] TypesOf(Assembly assembly)
-		{
-			try
-			{
-				return PluginHost.FindTypes(assembly);
-			}
-			catch (Exception)
-			{
-				return Type.EmptyTypes;
 			}
 		}
 	}
