@@ -263,7 +263,7 @@ namespace Finkit.ManicTime.Client
 			timeline.TimelineKey = timelineKey;
 			foreach (var property in properties?.Properties() ?? Enumerable.Empty<JProperty>())
 			{
-				timeline.Properties[property.Name] = property.Value;
+				timeline.Properties[property.Name] = property.Value is JValue value ? value.Value : property.Value;
 			}
 			return timeline;
 		}
