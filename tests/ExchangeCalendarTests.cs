@@ -11,7 +11,7 @@ namespace Plugins.Tests
 {
 	public class ExchangeCalendarTests
 	{
-		private const string TypeName = "ManicTime/ExchangeCalendar";
+		private const string TypeName = ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarLoaderPluginConstants.TimelineTypeName;
 		private readonly PluginHost _host = TestHost.Start(typeof(ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarLoaderPlugin));
 
 		public ExchangeCalendarTests()

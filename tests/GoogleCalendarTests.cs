@@ -13,7 +13,7 @@ namespace Plugins.Tests
 {
 	public class GoogleCalendarTests
 	{
-		private const string TypeName = "ManicTime/GoogleCalendar";
+		private const string TypeName = ClientPlugins.Timelines.GoogleCalendar.GoogleCalendarLoaderPlugin.TimelineTypeName;
 		private readonly PluginHost _host = TestHost.Start(typeof(ClientPlugins.Timelines.GoogleCalendar.GoogleCalendarLoaderPlugin));
 
 		public GoogleCalendarTests()

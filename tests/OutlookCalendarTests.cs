@@ -11,7 +11,7 @@ namespace Plugins.Tests
 {
 	public class OutlookCalendarTests
 	{
-		private const string TypeName = "ManicTime/OutlookCalendar";
+		private const string TypeName = ClientPlugins.Timelines.OutlookCalendar.OutlookCalendarLoaderPlugin.TimelineTypeName;
 		private readonly PluginHost _host = TestHost.Start(typeof(ClientPlugins.Timelines.OutlookCalendar.OutlookCalendarLoaderPlugin));
 
 		public OutlookCalendarTests()
