@@ -9,7 +9,6 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
         public string Id { get; set; }
         public string Name { get; set; }
-        public int Color { get; set; }
 
         public bool IsChecked
         {

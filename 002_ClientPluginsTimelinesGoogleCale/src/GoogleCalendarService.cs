@@ -49,7 +49,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         {
             using var service = await CreateService(timelineKey);
             return (await ListCalendars(service))
-                .Select(calendar => new GoogleCalendarListItem { Id = calendar.Id, Name = calendar.Summary, Color = ToColor(calendar.BackgroundColor) })
+                .Select(calendar => new GoogleCalendarListItem { Id = calendar.Id, Name = calendar.Summary })
                 .ToArray();
         }
 

@@ -26,8 +26,6 @@ namespace Google.Apis.Calendar.v3
 		public override string Name => "calendar";
 		public override string BaseUri => BaseUriOverride ?? "https://www.googleapis.com/calendar/v3/";
 		public override string BasePath => "calendar/v3/";
-		public override string BatchUri => "https://www.googleapis.com/batch/calendar/v3";
-		public override string BatchPath => "batch/calendar/v3";
 		public override IList<string> Features => new string[0];
 
 		public static class Scope

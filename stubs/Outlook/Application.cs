@@ -94,7 +94,7 @@ namespace OutlookStandIn
 
 	public class Items : IEnumerable
 	{
-		private static readonly Regex Condition = new Regex(@"\[(\w+)\]\s*(<|>|<=|>=|=)\s*'([^']*)'");
+		private static readonly Regex Condition = new Regex(@"\[(\w+)\]\s*(<|>)\s*'([^']*)'");
 		private List<AppointmentItem> _items;
 
 		public Items(IEnumerable<AppointmentItem> items)
@@ -118,7 +118,7 @@ namespace OutlookStandIn
 			return new Items(_items.Where(item => conditions.All(c =>
 			{
 				var compared = ((DateTime)c.Property.GetValue(item)).CompareTo(c.Value);
-				return c.Operator switch { "<" => compared < 0, ">" => compared > 0, "<=" => compared <= 0, ">=" => compared >= 0, _ => compared == 0 };
+				return c.Operator == "<" ? compared < 0 : compared > 0;
 			})));
 		}
 
