@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
@@ -13,22 +14,33 @@ namespace Plugins.Tests
 	public class SocketTests : IDisposable
 	{
 		private readonly PluginHost _host = Start(typeof(Socket.PluginRegistrator));
-		private readonly ClientWebSocket _client = new ClientWebSocket();
+		private readonly List<ClientWebSocket> _clients = new List<ClientWebSocket>();
 
-		// The connection stays open while the test waits: as a browser's does, so no message is
-		// cut off by the close.
-		private async Task Send(string message)
+		// The connections stay open while the test waits: as a browser's do, so no message is
+		// cut off by the close. A message that comes while the server is still opening the
+		// connection is lost with the connection, so where the connection was dropped and no
+		// document came, connect again and send again, as a browser's extension does.
+		private async Task<DocumentInfo> SendAndWait(string message, ApplicationInfo window)
 		{
-			if (_client.State != WebSocketState.Open)
+			for (var attempt = 0; attempt < 3; attempt++)
 			{
-				await _client.ConnectAsync(new Uri("ws://127.0.0.1:8080/"), CancellationToken.None);
+				var client = new ClientWebSocket();
+				_clients.Add(client);
+				await client.ConnectAsync(new Uri("ws://127.0.0.1:8080/"), CancellationToken.None);
+				var dropped = client.ReceiveAsync(new byte[16], CancellationToken.None);
+				await client.SendAsync(Encoding.UTF8.GetBytes(message), WebSocketMessageType.Text, true, CancellationToken.None);
+				var document = WaitForDocument(window);
+				if (document != null || !dropped.IsCompleted)
+				{
+					return document;
+				}
 			}
-			await _client.SendAsync(Encoding.UTF8.GetBytes(message), WebSocketMessageType.Text, true, CancellationToken.None);
+			return null;
 		}
 
 		public void Dispose()
 		{
-			_client.Dispose();
+			_clients.ForEach(client => client.Dispose());
 		}
 
 		private DocumentInfo WaitForDocument(ApplicationInfo window)
@@ -56,8 +68,8 @@ namespace Plugins.Tests
 		{
 			Assert.Equal(ApplicationStatus.Private, Status("brave.exe", 4242));
 
-			await Send("{\"ProcessName\":\"brave.exe\",\"ProcessId\":4242,\"Url\":\"https://example.org/a?b=1\",\"Title\":\"A\",\"IsPrivate\":false}");
-			var document = WaitForDocument(Window("brave.exe", "A", 4242));
+			var document = await SendAndWait("{\"ProcessName\":\"brave.exe\",\"ProcessId\":4242,\"Url\":\"https://example.org/a?b=1\",\"Title\":\"A\",\"IsPrivate\":false}",
+				Window("brave.exe", "A", 4242));
 
 			Assert.Equal(("example.org", "https://example.org/a?b=1", "website", "A"),
 				(document.DocumentGroupName, document.DocumentName, document.DocumentType, document.Title));
@@ -69,8 +81,8 @@ namespace Plugins.Tests
 		[Fact]
 		public async Task MessageWithoutProcessIdIsFoundByMappedProcessName_DocumentTypeDocumentGroupsByFileName()
 		{
-			await Send("{\"ProcessName\":\"Brave.exe\",\"DocumentType\":\"document\",\"Document\":\"C:/Docs/report.docx\",\"Title\":\"R\"}");
-			var document = WaitForDocument(Window("chrome.exe", "R", 77));
+			var document = await SendAndWait("{\"ProcessName\":\"Brave.exe\",\"DocumentType\":\"document\",\"Document\":\"C:/Docs/report.docx\",\"Title\":\"R\"}",
+				Window("chrome.exe", "R", 77));
 
 			Assert.Equal(("report.docx", "C:/Docs/report.docx", "document"),
 				(document.DocumentGroupName, document.DocumentName, document.DocumentType));
