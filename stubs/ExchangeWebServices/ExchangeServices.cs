@@ -125,7 +125,7 @@ namespace Exchange365WS
 	[XmlType(Namespace = Ns.Types)]
 	public enum DefaultShapeNamesType
 	{
-		IdOnly
+		AllProperties
 	}
 
 	[XmlType(Namespace = Ns.Types)]

@@ -10,7 +10,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 	{
 		public static IEnumerable<CalendarItemType> GetCalendarItems(string username, string password, DateTime from, DateTime to)
 		{
-			var url = new Uri("https://outlook.office365.com/EWS/Exchange.asmx");
+			var url = new Uri(Environment.GetEnvironmentVariable("EXCHANGE_EWS_ADDRESS") ?? "https://outlook.office365.com/EWS/Exchange.asmx");
 
 			var binding = new BasicHttpBinding();
 			binding.Security.Mode = BasicHttpSecurityMode.Transport;
@@ -40,10 +40,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 				{
 					new DistinguishedFolderIdType {Id = DistinguishedFolderIdNameType.calendar},
 				};
-			// IdOnly asks the service for item identifiers only.
 			var itemProps = new ItemResponseShapeType()
 			{
-				BaseShape = DefaultShapeNamesType.IdOnly
+				BaseShape = DefaultShapeNamesType.AllProperties
 			};
 			request.ItemShape = itemProps;
 			request.Item = calendarView;
