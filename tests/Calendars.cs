@@ -37,16 +37,26 @@ namespace Plugins.Tests
 			return file;
 		}
 
-		/// <summary>Starts the stand-in calendar server on a free port; returns its address.</summary>
+		/// <summary>Starts the stand-in calendar server on a free port and its https on the next; returns its http address.</summary>
 		public static string StartServer(JObject[] calendars, params JObject[] events)
 		{
 			var file = EventsFile(calendars, events);
-			var probe = new TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
-			CalendarServer.Program.Start(port, file);
-			return $"http://127.0.0.1:{port}";
+			for (var attempt = 1; ; attempt++)
+			{
+				var probe = new TcpListener(IPAddress.Loopback, 0);
+				probe.Start();
+				var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+				probe.Stop();
+				try
+				{
+					CalendarServer.Program.Start(port, file);
+					return $"http://127.0.0.1:{port}";
+				}
+				catch (SocketException) when (attempt < 5)
+				{
+					// The next port was taken.
+				}
+			}
 		}
 
 		public static Timeline Timeline(this PluginHost host, string timelineTypeName, string timelineKey, object properties)

@@ -23,6 +23,7 @@ namespace Plugins.Tests
 				Event("work", "Trip", "2026-12-13", "2026-12-15", isAllDay: true),
 				Event("work", "Review", At(34), At(35), ""));
 			Environment.SetEnvironmentVariable("EXCHANGE_GRAPH_ADDRESS", graph);
+			Environment.SetEnvironmentVariable("EXCHANGE_EWS_ADDRESS", $"https://127.0.0.1:{new Uri(graph).Port + 1}/EWS/Exchange.asmx");
 		}
 
 		private Timeline WithToken() => _host.Timeline(TypeName, "exchange", new { AccessToken = "token", ValidUntilUtc = DateTime.UtcNow.AddHours(1).ToString("o") });
@@ -56,6 +57,22 @@ namespace Plugins.Tests
 				"14 02:00-15 02:00 Holiday [Exchange/Office 365] inactive",
 				"14 23:00-15 01:00 Late [Exchange/Office 365]",
 				"14 09:00-14 10:00 Standup (Room 2) [Team,Daily] [Exchange/Office 365]"
+			}, activities.Select(Shown));
+		}
+
+		[Fact]
+		public void TimelineWithStoredUserNameAndPasswordShowsTheDaysEventsOfTheLegacyService()
+		{
+			var legacy = _host.Timeline(TypeName, "legacy", new { Username = "ann@example.org", Password = "pw" });
+
+			var (activities, error) = _host.DayView(Day, Day.AddDays(1), legacy)[legacy];
+
+			Assert.Null(error);
+			Assert.Equal(new[]
+			{
+				"14 09:00-14 10:00 Standup (Room 2) [Team,Daily] [Exchange]",
+				"14 23:00-15 00:00 Late [Exchange]",
+				"14 00:00-15 00:00 Holiday [Exchange] inactive"
 			}, activities.Select(Shown));
 		}
 
