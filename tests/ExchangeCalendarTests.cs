@@ -45,6 +45,19 @@ namespace Plugins.Tests
 		}
 
 		[Fact]
+		public void DayViewTakesEveryPageOfTheServersEvents()
+		{
+			var events = Enumerable.Range(0, 12).Select(i => Event("work", $"Meeting {i}", At(8 + i), At(8.5 + i))).ToArray();
+			Environment.SetEnvironmentVariable("EXCHANGE_GRAPH_ADDRESS", StartServer(new JObject[0], events));
+			var timeline = WithToken();
+
+			var (activities, error) = _host.DayView(Day, Day.AddDays(1), timeline)[timeline];
+
+			Assert.Null(error);
+			Assert.Equal(events.Select(e => (string)e["subject"]), activities.Select(a => a.DisplayName));
+		}
+
+		[Fact]
 		public void ActivitySearchGivesTheNewestDayFirst_OnShiftedDays()
 		{
 			_host.Settings.Set(DayStartShiftExtensions.DayStartShiftKey, TimeSpan.FromHours(2));

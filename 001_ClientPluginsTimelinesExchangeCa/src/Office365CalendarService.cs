@@ -4,6 +4,7 @@ using Finkit.ManicTime.Shared.Json;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -42,18 +43,25 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             httpClient.DefaultRequestHeaders.Add("Prefer", "outlook.body-content-type=\"text\"");
             // The offset is part of the format, e.g. 09:30 local at UTC+2 becomes
-            // "09:30:00.000+02:00", so the server gets an unambiguous instant.
-            var response = await httpClient.GetAsync(
-                $"{GraphAddress}/v1.0/me/calendarview?startDateTime={from:yyyy-MM-ddTHH:mm:ss.fffzzz}&endDateTime={to:yyyy-MM-ddTHH:mm:ss.fffzzz}").ConfigureAwait(false);
-            // The body is read before the status check so the exception can include the server's
-            // error content.
-            var resultString = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-            if (!response.IsSuccessStatusCode)
-                throw new Exception($"Status code: {response.StatusCode}, Content: {resultString}");
+            // "09:30:00.000+02:00", so the server gets an unambiguous instant; it is escaped, since
+            // a plain '+' in a query reads as a space.
+            var url = $"{GraphAddress}/v1.0/me/calendarview?startDateTime={Uri.EscapeDataString($"{from:yyyy-MM-ddTHH:mm:ss.fffzzz}")}&endDateTime={Uri.EscapeDataString($"{to:yyyy-MM-ddTHH:mm:ss.fffzzz}")}";
+            var r = new List<Office365CalendarItem>();
+            // The server gives the events a page at a time; each page links the next.
+            while (url != null)
+            {
+                var response = await httpClient.GetAsync(url).ConfigureAwait(false);
+                // The body is read before the status check so the exception can include the server's
+                // error content.
+                var resultString = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                if (!response.IsSuccessStatusCode)
+                    throw new Exception($"Status code: {response.StatusCode}, Content: {resultString}");
 
-            var jResult = JToken.Parse(resultString);
-            var r = JsonConvert.DeserializeObject<Office365CalendarItem[]>(jResult["value"]!.ToString(), JsonSettings.Default);
-            return r!;
+                var jResult = JToken.Parse(resultString);
+                r.AddRange(JsonConvert.DeserializeObject<Office365CalendarItem[]>(jResult["value"]!.ToString(), JsonSettings.Default)!);
+                url = (string?)jResult["@odata.nextLink"];
+            }
+            return r.ToArray();
         }
 
         private async Task EnsureAuthenticated(ExchangeCalendarTimeline? timeline)

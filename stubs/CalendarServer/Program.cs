@@ -1,7 +1,8 @@
 // Stand-in calendar server: the calendar timelines can't reach Microsoft Graph, Exchange Web
 // Services (EWS) or Google Calendar here. It listens on 127.0.0.1 on the port it is given and, for a
 // bearer token, answers Graph's GET /v1.0/me/calendarview with the events that overlap
-// startDateTime to endDateTime, from the events file it is given, read anew for each request:
+// startDateTime to endDateTime, a page at a time, from the events file it is given, read anew for
+// each request:
 //   { "calendars": [ { "id": "work", "summary": "Work", "backgroundColor": "#3366cc" } ],
 //     "events": [ { "calendarId": "work", "id": "e1", "subject": "Standup", "location": "Room 2",
 //                   "description": "", "categories": [ "Team" ], "isAllDay": false,
@@ -33,6 +34,8 @@ namespace CalendarServer
 	public static class Program
 	{
 		private const string EwsPath = "/EWS/Exchange.asmx";
+		// Graph's default page size for calendar views.
+		private const int PageSize = 10;
 		private static readonly XNamespace Soap = "http://schemas.xmlsoap.org/soap/envelope/";
 		private static readonly XNamespace Messages = "http://schemas.microsoft.com/exchange/services/2006/messages";
 		private static readonly XNamespace Types = "http://schemas.microsoft.com/exchange/services/2006/types";
@@ -153,8 +156,15 @@ namespace CalendarServer
 			var calendars = (JArray)data["calendars"] ?? new JArray();
 			if (path == "/v1.0/me/calendarview")
 			{
+				// A page of at most PageSize events; the next page's link skips the ones given.
 				var events = Overlapping(data, null, query["startDateTime"], query["endDateTime"]);
-				return (200, new JObject { ["value"] = new JArray(events.Select(ToGraph)) });
+				var skip = int.Parse(query["$skip"] ?? "0");
+				var page = new JObject { ["value"] = new JArray(events.Skip(skip).Take(PageSize).Select(ToGraph)) };
+				if (events.Length > skip + PageSize)
+				{
+					page["@odata.nextLink"] = $"{request.Url.GetLeftPart(UriPartial.Path)}?startDateTime={Uri.EscapeDataString(query["startDateTime"])}&endDateTime={Uri.EscapeDataString(query["endDateTime"])}&$skip={skip + PageSize}";
+				}
+				return (200, page);
 			}
 			if (path == "/calendar/v3/users/me/calendarList")
 			{
@@ -228,10 +238,9 @@ namespace CalendarServer
 				.ToArray();
 		}
 
-		// A '+' of an offset that the client left unescaped reads as a space in the query.
 		private static DateTimeOffset Time(string text)
 		{
-			return DateTimeOffset.Parse(text.Replace(' ', '+'), CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal);
+			return DateTimeOffset.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal);
 		}
 
 		private static bool IsAllDay(JToken e) => (bool?)e["isAllDay"] == true;
