@@ -61,6 +61,7 @@ namespace Plugins.Tests
 			var activities = _host.ActivitySearch(Showing("g2", "work", "home"), Day, Day.AddDays(1));
 
 			Assert.Equal(new[] { "Conference", "Review", "Late", "Late", "Holiday", "Conference", "Dentist", "Standup" }, activities.Select(a => a.DisplayName.Split(' ')[0]));
+			Assert.Equal(new[] { "Work", "Work", "Work", "Work", "Work", "Work", "Home", "Work" }, activities.Select(a => a.Group.DisplayKey));
 		}
 
 		[Fact]

@@ -44,9 +44,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                                 // settings change between calendars is picked up.
                                 var dayStartOffset = globalAppSettings.GetSnapshot().GetDayStartShiftAsTimeSpan();
                                 ((TimelineEntity)group).SourceId = a.Id;
-                                // DisplayKey takes the name the factory gave the group before
-                                // DisplayName is replaced by the calendar title.
-                                group.DisplayKey = group.DisplayName;
+                                // Both key and name are the calendar title, so each calendar
+                                // keeps a group of its own.
+                                group.DisplayKey = a.Title;
                                 group.DisplayName = a.Title;
 
                                 // Timed events are always kept. All-day events are kept only when

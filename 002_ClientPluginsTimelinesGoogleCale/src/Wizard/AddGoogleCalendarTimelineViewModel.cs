@@ -132,7 +132,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             if (!isConnected)
             {
                 Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current["#String.NewTimeline#"] : State.EditedTimeline.DisplayName;
-                await LoadCalendarList();
+                try
+                {
+                    await LoadCalendarList();
+                }
+                catch (Exception ex)
+                {
+                    Error = ex;
+                }
             }
 
             AuthorizeCommand.CanExecute = isConnected;
@@ -142,6 +149,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         {
             try
             {
+                // A new attempt starts with no error, so a success after a failure counts.
+                Error = null;
                 IsRefreshing = true;
                 ShowCancelButton = true;
                 cancellationTokenSource = new CancellationTokenSource();
@@ -237,7 +246,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             timeline.DisplayName = string.IsNullOrEmpty(Title) ? Translation.Current["#String.UntitledTimeline#"] : Title;
             timeline.UpdateInterval = TimeSpan.FromMinutes(30);
             
-            var selectedCalendars = CalendarList
+            // The list is null when it failed to load; then nothing is selected.
+            var selectedCalendars = (CalendarList ?? new GoogleCalendarListItem[0])
                 .Where(item => item.IsChecked)
                 .ToArray();
 
