@@ -53,20 +53,28 @@ namespace Plugins.Tests
 		}
 
 		[Fact]
-		public void AChangedRulesFileIsUsedOnTheNextWindow()
+		public void AChangedRulesFileIsUsedOnTheNextWindow_WrittenInPlaceOrRenamedOntoIt()
 		{
-			var host = StartWithRules("notepad\t^(.+?) - Notepad$");
-			Assert.Equal(("todo.txt", "todo.txt", "file"), Found(host, Window("notepad", "todo.txt - Notepad")));
-
-			File.WriteAllText(RulesFile(host), "notepad\t^(.+?)\\.txt - Notepad$" + Environment.NewLine);
-
-			var found = default((string, string, string));
-			for (var window = 2; window < 100 && found.Item1 != "todo"; window++)
+			Action<string, string> renamedOnto = (path, text) =>
 			{
-				Thread.Sleep(50);
-				found = Found(host, Window("notepad", "todo.txt - Notepad", window));
+				File.WriteAllText(path + ".tmp", text);
+				File.Move(path + ".tmp", path, true);
+			};
+			foreach (var save in new[] { File.WriteAllText, renamedOnto })
+			{
+				var host = StartWithRules("notepad\t^(.+?) - Notepad$");
+				Assert.Equal(("todo.txt", "todo.txt", "file"), Found(host, Window("notepad", "todo.txt - Notepad")));
+
+				save(RulesFile(host), "notepad\t^(.+?)\\.txt - Notepad$" + Environment.NewLine);
+
+				var found = default((string, string, string));
+				for (var window = 2; window < 100 && found.Item1 != "todo"; window++)
+				{
+					Thread.Sleep(50);
+					found = Found(host, Window("notepad", "todo.txt - Notepad", window));
+				}
+				Assert.Equal(("todo", "todo", "file"), found);
 			}
-			Assert.Equal(("todo", "todo", "file"), found);
 		}
 
 		[Fact]

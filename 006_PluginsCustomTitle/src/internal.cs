@@ -98,12 +98,14 @@ namespace Plugins.CustomTitle {
 		void OnRenamed (object sender, RenamedEventArgs e)
 		{
 			// Renames are checked against both old and new paths: the folder being renamed away,
-			// the folder being renamed back, or the file itself being renamed away. A folder
-			// rename only counts when the file exists under the new path.
+			// the folder being renamed back, the file itself being renamed away, or another file
+			// being renamed onto it, as editors save. A folder rename only counts when the file
+			// exists under the new path.
 			bool fileInNewLocation = File.Exists (Path.Combine (e.FullPath, fileName));
 			if ((string.Compare (e.OldFullPath, directory, StringComparison.OrdinalIgnoreCase) == 0 && fileInNewLocation)
 				|| (string.Compare (e.FullPath, directory, StringComparison.OrdinalIgnoreCase) == 0 && fileInNewLocation)
-				|| string.Compare (e.OldFullPath, filePath, StringComparison.OrdinalIgnoreCase) == 0)
+				|| string.Compare (e.OldFullPath, filePath, StringComparison.OrdinalIgnoreCase) == 0
+				|| string.Compare (e.FullPath, filePath, StringComparison.OrdinalIgnoreCase) == 0)
 				OnChanged ();
 		}
 		void OnChanged ()
