@@ -19,12 +19,10 @@ namespace Plugins.CustomTitle
 
 		public DocumentInfo GetOrClearFromCache(ApplicationInfo applicationInfo)
 		{
-			CachedDocumentEntry cache = _cache;
-			if (cache == null)
+			if (_cache == null)
 				return null;
 
-			var isMatch = _cache.MatchesApplication(applicationInfo);
-			if (isMatch)
+			if (_cache.MatchesApplication(applicationInfo))
 				return _cache.Document;
 
 			// A different or stale window clears the entry and resets the retry count.
@@ -62,8 +60,7 @@ namespace Plugins.CustomTitle
 
 			public bool MatchesApplication(ApplicationInfo applicationInfo)
 			{
-				var isUpToDate = IsUpToDate();
-				if (isUpToDate)
+				if (IsUpToDate())
 				{
 					// Needs both an up-to-date entry and the same window handle before the base
 					// match is tried.
