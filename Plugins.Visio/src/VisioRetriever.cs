@@ -25,8 +25,7 @@ public class VisioRetriever : DocumentRetreiverBase
 	/// <inheritdoc />
 	protected override bool CheckForProcess( ApplicationInfo application )
 	{
-		var isCorrectProcess = string.Equals( application.ProcessName, "Visio", StringComparison.OrdinalIgnoreCase );
-		return isCorrectProcess;
+		return string.Equals( application.ProcessName, "Visio", StringComparison.OrdinalIgnoreCase );
 	}
 
 	/// <inheritdoc />
@@ -34,28 +33,28 @@ public class VisioRetriever : DocumentRetreiverBase
 	{
 		try
 		{
-			var di = GetActiveVisoDoc();
-			fileDocumrnts[application.WindowTitle] = di;
+			var di = GetActiveVisioDoc();
+			fileDocuments[application.WindowTitle] = di;
 			return di;
 		}
 		catch ( COMException ex ) when ( (uint) ex.ErrorCode == RpcServerCallRetryLater )
 		{
 			// Visio is busy: the document kept for this window title is given instead.
-			fileDocumrnts.TryGetValue( application.WindowTitle, out var di );
+			fileDocuments.TryGetValue( application.WindowTitle, out var di );
 			return di;
 		}
 	}
 
-	private DocumentInfo GetActiveVisoDoc()
+	private DocumentInfo GetActiveVisioDoc()
 	{
 		dynamic activeComObject = null;
 		try
 		{
 			activeComObject = MarshalEx.GetActiveObject( "Visio.Application" );
-			var ww = new ReflectionDynamicWrapper( activeComObject );
-			var windows = ww.Windows;
-			var windows2 = new ReflectionDynamicWrapper( windows );
-			var activeWindow = windows2.ActiveWindow;
+			var applicationWrapper = new ReflectionDynamicWrapper( activeComObject );
+			var windows = applicationWrapper.Windows;
+			var windowsWrapper = new ReflectionDynamicWrapper( windows );
+			var activeWindow = windowsWrapper.ActiveWindow;
 
 			if ( string.IsNullOrWhiteSpace( activeWindow ) )
 			{
@@ -79,5 +78,5 @@ public class VisioRetriever : DocumentRetreiverBase
 		}
 	}
 
-	private readonly Dictionary<string, DocumentInfo> fileDocumrnts = new();
+	private readonly Dictionary<string, DocumentInfo> fileDocuments = new();
 }
