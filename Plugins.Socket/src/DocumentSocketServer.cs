@@ -128,11 +128,10 @@ public partial class DocumentSocketServer
 		var documentFromId = DocumentCacheById!.GetValueOrDefault(processId);
 		if (documentFromId is null)
 		{
-			var documentFromPorcessName = DocumentCacheByProcessName!.GetValueOrDefault(
+			return DocumentCacheByProcessName!.GetValueOrDefault(
 				_mapProcessNames.GetValueOrDefault(processName.ToLower())?.ToLower() ??
 				processName.ToLower()
 			);
-			return documentFromPorcessName;
 		}
 
 		return documentFromId;

@@ -13,7 +13,6 @@ public class SocketDocumentRetreiver : IDocumentRetreiver
 
 	public DocumentInfo? GetDocument(ApplicationInfo application)
 	{
-		var documentMetadata = DocumentSocketServer.GetDocument(application.ProcessName, application.ProcessId);
-		return documentMetadata;
+		return DocumentSocketServer.GetDocument(application.ProcessName, application.ProcessId);
 	}
 }
