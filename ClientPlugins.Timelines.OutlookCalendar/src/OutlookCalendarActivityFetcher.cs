@@ -44,15 +44,15 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 		{
 			// Walks backwards from endDate so days come out newest first; startDate and endDate
 			// are both read, and nothing is yielded when startDate is after endDate.
-			var today = endDate;
+			var date = endDate;
 			// Read once per call, so every day in one enumeration uses the same shift even if
 			// settings change while the caller is still iterating.
 			var dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShiftAsTimeSpan();
 
-			while (today >= startDate)
+			while (date >= startDate)
 			{
 				var outlookCalendarTimeline = (OutlookCalendarTimeline) timeline;
-                // Each pass covers one shifted day, from the start of today to the start of the
+                // Each pass covers one shifted day, from the start of the date to the start of the
                 // next day; with a shift of 2 hours, day 10 runs from 02:00 on day 10 to 02:00 on
                 // day 11.
                 var activities = OutlookCalendarImporter.GetEvents(
@@ -60,8 +60,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     outlookCalendarTimeline.UseCategories,
 					() => timelineEntityFactory.Create<Group>(outlookCalendarTimeline),
                     () => timelineEntityFactory.Create<Activity>(outlookCalendarTimeline),
-                    today.AsStartDateTime(dayStartShift),
-                    (today + 1).AsStartDateTime(dayStartShift),
+                    date.AsStartDateTime(dayStartShift),
+                    (date + 1).AsStartDateTime(dayStartShift),
                     dayStartShift)
                     .OrderByDescending(a => a.EndTime);
 
@@ -70,7 +70,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 				foreach (var activity in activities)
 					yield return activity;
 
-				today--;
+				date--;
 			}
 		}
 	}

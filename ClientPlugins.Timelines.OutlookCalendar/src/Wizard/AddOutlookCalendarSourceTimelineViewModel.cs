@@ -172,17 +172,17 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 
         private int GetColor(string outlookCalendarId)
         {
-            OutlookCalendar localTimelineA = null;
+            OutlookCalendar storedCalendar = null;
             if (State.EditedTimeline != null)
             {
-                localTimelineA = (from x in ((OutlookCalendarTimeline)State.EditedTimeline).OutlookCalendars
+                storedCalendar = (from x in ((OutlookCalendarTimeline)State.EditedTimeline).OutlookCalendars
                                   where x.OutlookCalendarId == outlookCalendarId
                                   select x).SingleOrDefault();
             }
             
-            if (localTimelineA != null)
+            if (storedCalendar != null)
             {
-                return localTimelineA.Color;
+                return storedCalendar.Color;
             }
             return ColorHelper.RgbValuesToColor(255, 255, 255);
         }
