@@ -40,11 +40,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 {
                     try
                     {
-                        foreach (var timelineForLoad in timelinesWithTimestamps.Keys)
+                        foreach (var timeline in timelinesWithTimestamps.Keys)
                         {
-                            // Copies the loop variable so the group and activity factory lambdas
-                            // capture this timeline.
-                            var timeline = timelineForLoad;
                             try
                             {
                                 // Each timeline reports alone, so one failing calendar does not

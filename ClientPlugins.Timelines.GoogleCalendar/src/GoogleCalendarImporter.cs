@@ -5,7 +5,6 @@ using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.DayStartShift;
 using Finkit.ManicTime.Common;
-using Finkit.ManicTime.Plugins;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
 {
@@ -36,46 +35,46 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             // view loader.
             var calendarGroups = googleCalendarService.GetCalendarEvents(timelineKey, from, to, calendarIds).Result;
 
-            return calendarGroups.SelectMany(a =>
+            return calendarGroups.SelectMany(calendarGroup =>
                             {
                                 var group = createGroup();
-                                group.Color = a.Color;
+                                group.Color = calendarGroup.Color;
                                 // The day start shift is read again for each calendar, so a
                                 // settings change between calendars is picked up.
                                 var dayStartOffset = globalAppSettings.GetSnapshot().GetDayStartShiftAsTimeSpan();
-                                ((TimelineEntity)group).SourceId = a.Id;
+                                group.SourceId = calendarGroup.Id;
                                 // Both key and name are the calendar title, so each calendar
                                 // keeps a group of its own.
-                                group.DisplayKey = a.Title;
-                                group.DisplayName = a.Title;
+                                group.DisplayKey = calendarGroup.Title;
+                                group.DisplayName = calendarGroup.Title;
 
                                 // Timed events are always kept. All-day events are kept only when
                                 // they start at or before the shifted start of from's day and end
                                 // at or after the shifted start of to's day.
-                                return a.CalendarEvents
+                                return calendarGroup.CalendarEvents
                                     .Where(
-                                        a =>
-                                            (!a.IsAllDay ||
-                                             (DateTimeHelper.FromUnshiftedDateTime(a.StartTime) <= from.AsStartDate(dayStartOffset) &&
-                                              DateTimeHelper.FromUnshiftedDateTime(a.EndTime) >= to.AsStartDate(dayStartOffset))))
+                                        calendarEvent =>
+                                            (!calendarEvent.IsAllDay ||
+                                             (DateTimeHelper.FromUnshiftedDateTime(calendarEvent.StartTime) <= from.AsStartDate(dayStartOffset) &&
+                                              DateTimeHelper.FromUnshiftedDateTime(calendarEvent.EndTime) >= to.AsStartDate(dayStartOffset))))
                                     .Select(
-                                        a =>
+                                        calendarEvent =>
                                         {
                                             var activity = createActivity();
-                                            ((TimelineEntity)activity).SourceId = a.Id;
+                                            activity.SourceId = calendarEvent.Id;
                                             activity.Group = group;
-                                            activity.AdditionalData = a.Description;
-                                            if (!a.IsAllDay)
+                                            activity.AdditionalData = calendarEvent.Description;
+                                            if (!calendarEvent.IsAllDay)
                                             {
                                                 // Clips the event to the viewed period; an event
                                                 // from 08:00 to 12:00 viewed from 09:00 to 17:00
                                                 // becomes 09:00 to 12:00.
-                                                activity.StartTime = new(from > a.StartTime
+                                                activity.StartTime = new(from > calendarEvent.StartTime
                                                     ? from
-                                                    : a.StartTime);
-                                                activity.EndTime = new(to < a.EndTime
+                                                    : calendarEvent.StartTime);
+                                                activity.EndTime = new(to < calendarEvent.EndTime
                                                     ? to
-                                                    : a.EndTime);
+                                                    : calendarEvent.EndTime);
                                             }
                                             else
                                             {
@@ -88,9 +87,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
                                             // The location is appended in parentheses only when it
                                             // is non-empty, for example "Standup (Room 2)".
-                                            activity.DisplayName = a.Summary +
-                                                                   (!string.IsNullOrEmpty(a.Location)
-                                                                       ? $" ({a.Location})"
+                                            activity.DisplayName = calendarEvent.Summary +
+                                                                   (!string.IsNullOrEmpty(calendarEvent.Location)
+                                                                       ? $" ({calendarEvent.Location})"
                                                                        : "");
 
                                             return activity;

@@ -42,25 +42,21 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             PluginContext pluginContext,
             IServiceRegistry serviceRegistry)
         {
-            GoogleCalendarService googleCalendarService = null;
-            GoogleCalendarDayViewLoader googleCalendarDayViewLoader = null;
-            TimelineType timelineType = null;
-            
             // The service is built once from the plugin's content directory and registered as an
             // instance, so every consumer shares the same service object.
-            googleCalendarService = new GoogleCalendarService(pluginContext.ContentDir);
+            var googleCalendarService = new GoogleCalendarService(pluginContext.ContentDir);
             serviceRegistry.RegisterInstance<GoogleCalendarService>(googleCalendarService);
 
             serviceRegistry.RegisterInstance<GoogleCalendarImporter>();
             // The day view loader is built after the service and importer registrations so the
             // object builder can resolve them; reordering could leave those dependencies
             // unregistered.
-            googleCalendarDayViewLoader = objectBuilder.Build<GoogleCalendarDayViewLoader>();
+            var googleCalendarDayViewLoader = objectBuilder.Build<GoogleCalendarDayViewLoader>();
 
             // WithAllowMultipleInstances lets a user add several timelines of this type. The name
             // is a lambda, so the translation is looked up when it is shown rather than at
             // startup.
-            timelineType = new TimelineType(pluginContext.Spec, SourceTypeName, () => translator.GetTranslation(KeysPrefix + "Name")).WithAllowMultipleInstances();
+            var timelineType = new TimelineType(pluginContext.Spec, SourceTypeName, () => translator.GetTranslation(NameKey)).WithAllowMultipleInstances();
             timelineTypeRegistry.RegisterTimeline(timelineType);
             // Each timeline created from this type reuses the single TimelineType instance
             // captured above, and its display name falls back to the type's default name.
@@ -72,7 +68,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             // The method group is passed, so a new wizard view model is resolved each time the
             // add-timeline wizard asks for one.
             sourceTypeRegistry.RegisterAddTimelineViewModelFactory(SourceTypeName, serviceLocator.GetInstance<AddGoogleCalendarTimelineViewModel>);
-            sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName, () => translator.GetTranslation(KeysPrefix + "Name"), new Version(1, 0, 0, 0))
+            sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName, () => translator.GetTranslation(NameKey), new Version(1, 0, 0, 0))
                                                     .WithHelpTopic(WebTopics.HelpAddGoogleTimeline)
                                                     .WithIcon32Path("GoogleCalendar/Graphics/Gcal32.png")
                                                     .WithGetDescription(() => translator.GetTranslation(KeysPrefix + "Description")));

@@ -128,8 +128,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
             // True only when adding a timeline. Authorization is offered only then; when editing,
             // the calendars load with the timeline's stored key instead.
-            var isConnected = State.EditedTimeline == null;
-            if (!isConnected)
+            var isNewTimeline = State.EditedTimeline == null;
+            if (!isNewTimeline)
             {
                 Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current["#String.NewTimeline#"] : State.EditedTimeline.DisplayName;
                 try
@@ -142,7 +142,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 }
             }
 
-            AuthorizeCommand.CanExecute = isConnected;
+            AuthorizeCommand.CanExecute = isNewTimeline;
         }
 
         private async void OnAuthorize()
@@ -160,10 +160,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             {
                 //Ignore
             }
-            catch (Exception Ex)
+            catch (Exception ex)
             {
                 userCredential = null;
-                Error = Ex;
+                Error = ex;
             }
             finally
             {
