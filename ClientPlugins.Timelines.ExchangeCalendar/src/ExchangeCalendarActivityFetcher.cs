@@ -20,20 +20,20 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         private readonly ITimelineEntityFactory _timelineEntityFactory;
         private readonly Office365Credentials _credentials;
         private readonly Office365CalendarService _office365CalenderService;
-        private readonly IPE _PE;
+        private readonly IPE _ipe;
         private readonly GlobalAppSettings _globalAppSettings;
 
         public ExchangeCalendarActivityFetcher(
             ITimelineEntityFactory timelineEntityFactory,
             Office365Credentials credentials,
             Office365CalendarService office365CalenderService,
-            IPE iIpe,
+            IPE ipe,
             GlobalAppSettings globalAppSettings)
         {
             _timelineEntityFactory = timelineEntityFactory;
             _credentials = credentials;
             _office365CalenderService = office365CalenderService;
-            _PE = iIpe;
+            _ipe = ipe;
             _globalAppSettings = globalAppSettings;
         }
 
@@ -61,7 +61,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                              () => _timelineEntityFactory.Create<Group>(timeline),
                              () => _timelineEntityFactory.Create<Activity>(timeline),
                              date.AsStartDateTime(dayStartShift), (date + 1).AsStartDateTime(dayStartShift),
-                             _office365CalenderService, _PE.Decrypt, dayStartShift)
+                             _office365CalenderService, _ipe.Decrypt, dayStartShift)
                          .OrderByDescending(x => x.EndTime))
                 {
                     yield return activity;

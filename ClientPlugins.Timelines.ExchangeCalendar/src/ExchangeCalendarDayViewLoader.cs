@@ -23,20 +23,20 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         private readonly ITimelineEntityFactory _timelineEntityFactory;
         private readonly Office365Credentials _credentials;
         private readonly Office365CalendarService _office365CalenderService;
-        private readonly IPE _PE;
+        private readonly IPE _ipe;
         private readonly GlobalAppSettings _globalAppSettings;
 
         public ExchangeCalendarDayViewLoader(
             ITimelineEntityFactory timelineEntityFactory,
             Office365Credentials credentials,
             Office365CalendarService office365CalenderService,
-            IPE iIpe,
+            IPE ipe,
             GlobalAppSettings globalAppSettings)
         {
             _timelineEntityFactory = timelineEntityFactory;
             _credentials = credentials;
             _office365CalenderService = office365CalenderService;
-            _PE = iIpe;
+            _ipe = ipe;
             _globalAppSettings = globalAppSettings;
         }
 
@@ -68,7 +68,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                         toReturn.Add(timeline, new DayViewLoadResult(ExchangeCalendarImporter.GetEvents(exchangeCalendarTimeline,
                             () => _timelineEntityFactory.Create<Group>(timeline),
                             () => _timelineEntityFactory.Create<Activity>(timeline),
-                            fromLocalTime, toLocalTime, _office365CalenderService, _PE.Decrypt,
+                            fromLocalTime, toLocalTime, _office365CalenderService, _ipe.Decrypt,
                             _globalAppSettings.GetSnapshot().GetDayStartShiftAsTimeSpan()), new Folder[0], null));
                     }
 

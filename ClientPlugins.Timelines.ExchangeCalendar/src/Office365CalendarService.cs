@@ -46,7 +46,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // "09:30:00.000+02:00", so the server gets an unambiguous instant; it is escaped, since
             // a plain '+' in a query reads as a space.
             var url = $"{GraphAddress}/v1.0/me/calendarview?startDateTime={Uri.EscapeDataString($"{from:yyyy-MM-ddTHH:mm:ss.fffzzz}")}&endDateTime={Uri.EscapeDataString($"{to:yyyy-MM-ddTHH:mm:ss.fffzzz}")}";
-            var r = new List<Office365CalendarItem>();
+            var calendarItems = new List<Office365CalendarItem>();
             // The server gives the events a page at a time; each page links the next.
             while (url != null)
             {
@@ -58,10 +58,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     throw new Exception($"Status code: {response.StatusCode}, Content: {resultString}");
 
                 var jResult = JToken.Parse(resultString);
-                r.AddRange(JsonConvert.DeserializeObject<Office365CalendarItem[]>(jResult["value"]!.ToString(), JsonSettings.Default)!);
+                calendarItems.AddRange(JsonConvert.DeserializeObject<Office365CalendarItem[]>(jResult["value"]!.ToString(), JsonSettings.Default)!);
                 url = (string?)jResult["@odata.nextLink"];
             }
-            return r.ToArray();
+            return calendarItems.ToArray();
         }
 
         private async Task EnsureAuthenticated(ExchangeCalendarTimeline? timeline)

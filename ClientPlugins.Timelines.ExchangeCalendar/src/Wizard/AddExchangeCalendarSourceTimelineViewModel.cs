@@ -134,7 +134,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             Office365Credentials credentials,
             Office365Authentication authentication,
             Office365CalendarService office365CalenderService,
-            IPE iIpe,
+            IPE ipe,
             GlobalAppSettings globalAppSettings)
         {
             this.timelineFactory = timelineFactory;
@@ -142,7 +142,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             this.credentials = credentials;
             this.authentication = authentication;
             this.office365Service = office365CalenderService;
-            this.ipe = iIpe;
+            this.ipe = ipe;
             this.globalAppSettings = globalAppSettings;
 
             this.Name = Translation.Current["Exchange calendar"];
