@@ -1,20 +1,8 @@
 using System;
 using System.IO;
 using Finkit.ManicTime.Shared.Logging;
-using JumpList.Automatic;
 
 namespace Plugins.CustomTitle {
-	public class AutomaticDestinationWithTimestamp {
-		readonly AutomaticDestination automaticDestination;
-		readonly DateTime timestamp;
-		public AutomaticDestination AutomaticDestination { get { return automaticDestination; } }
-		public DateTime Timestamp { get { return timestamp; } }
-		public AutomaticDestinationWithTimestamp (AutomaticDestination automaticDestination, DateTime timestamp)
-		{
-			this.automaticDestination = automaticDestination;
-			this.timestamp = timestamp;
-		}
-	}
 	public class CustomTitleFileWatcher {
 		readonly object syncRoot = new object ();
 		FileSystemWatcher fileWatcher;
